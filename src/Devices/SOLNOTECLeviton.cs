@@ -613,7 +613,7 @@ namespace SOLNOTEC.Devices
                 if (data != null)
                 {
                     voltage = sum(data.rmsVoltage, data.rmsVoltage2);
-                    freq = hubBreakers.Select(b => b.frequency).FirstOrDefault(f => f.HasValue);
+                    freq = hubBreakers.Select(b => b.lineFrequency).FirstOrDefault(f => f.HasValue);
                 }
                 else if (dataWhem != null)
                 {
@@ -837,7 +837,7 @@ namespace SOLNOTEC.Devices
             var token = socketToken;
             if (string.IsNullOrEmpty(token)) { aSocket.Close(false); return; }
             lock (socketTimers) socketTimers.Clear();
-            aSocket.Send("{\"topic\":\"join\",\"param\":{\"id\":\"" + token + "\"}}");
+            aSocket.Send("{\"topic\":\"join\",\"param\":{\"id\":" + JsonConvert.ToString(token) + "}}");
         }
 
         /// <summary>
