@@ -1,4 +1,3 @@
-using System.Reflection;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.License;
 using SOLNOTEC.SDK.Device;

@@ -69,12 +69,7 @@ namespace SOLNOTEC.Devices
                 markHubUnavailable(hub);
                 return false;
             }
-            lock (dataLock)
-            {
-                hub.data = panel;
-                hub.version = panel.packageVer;
-                hub.isAvailable = getOnlineStatus(hub);
-            }
+            setHubData(hub, panel, panel.packageVer);
             registerBreakers(hub, panel.residentialBreakers ?? new List<LevitonJSONBreaker>());
             UpdateMeterWithData(hub);
             return true;
@@ -95,15 +90,23 @@ namespace SOLNOTEC.Devices
                 markHubUnavailable(hub);
                 return false;
             }
-            lock (dataLock)
-            {
-                hub.data = whem;
-                hub.version = whem.version;
-                hub.isAvailable = getOnlineStatus(hub);
-            }
+            setHubData(hub, whem, whem.version);
             registerCts(hub, cts);
             UpdateMeterWithData(hub);
             return true;
+        }
+
+        /// <summary>
+        /// Keeps a hub's fresh panel or monitor as its data, with its version and availability.
+        /// </summary>
+        private void setHubData(HubData hub, object data, string version)
+        {
+            lock (dataLock)
+            {
+                hub.data = data;
+                hub.version = version;
+                hub.isAvailable = getOnlineStatus(hub);
+            }
         }
 
         /// <summary>

@@ -68,9 +68,10 @@ namespace SOLNOTEC.Support
             lock (sendLock)
             {
                 if (disposed || uri == null || (running != null && !running.IsCompleted)) { return; }
-                cancel = new CancellationTokenSource();
-                ws = new ClientWebSocket();
-                running = Task.Run(() => run(ws, cancel.Token));
+                var socket = new ClientWebSocket();
+                var token = (cancel = new CancellationTokenSource()).Token;
+                ws = socket;
+                running = Task.Run(() => run(socket, token));
             }
         }
 
