@@ -110,9 +110,8 @@ namespace LevitonCloud
             JsonNode message = null;
             var result = authorized(request, user =>
             {
-                var panel = list("panels").FirstOrDefault(p => breakers(p).Any(b => (string)b["id"] == id));
-                if (panel == null || !canReach(user, (long)panel["residenceId"])) { return error(404, "NOT_FOUND", "Unknown breaker"); }
-                var breaker = breakers(panel).First(b => (string)b["id"] == id);
+                var breaker = findBreaker(id, out var panel);
+                if (breaker == null || !canReach(user, (long)panel["residenceId"])) { return error(404, "NOT_FOUND", "Unknown breaker"); }
                 if ((bool?)breaker["canRemoteOn"] != true) { return error(400, "NOT_REMOTE", "This breaker can't be switched remotely"); }
                 var before = breakerView(panel, breaker);
                 if ((bool?)body?["remoteTrip"] == true) { breaker["remoteState"] = "ACTIVATE"; }
@@ -194,8 +193,20 @@ namespace LevitonCloud
         {
             var view = (JsonObject)panel.DeepClone();
             view.Remove("residentialBreakers");
-            if (withBreakers) { view["residentialBreakers"] = new JsonArray(breakers(panel).Select(b => (JsonNode)breakerView(panel, b)).ToArray()); }
+            if (withBreakers) { view["residentialBreakers"] = breakerViews(panel); }
             return view;
+        }
+
+        private static JsonArray breakerViews(JsonObject panel) =>
+            new JsonArray(breakers(panel).Select(b => (JsonNode)breakerView(panel, b)).ToArray());
+
+        /// <summary>
+        /// The breaker with this id and the panel that holds it; null when no panel does.
+        /// </summary>
+        private JsonObject findBreaker(string id, out JsonObject panel)
+        {
+            panel = list("panels").FirstOrDefault(p => breakers(p).Any(b => (string)b["id"] == id));
+            return panel == null ? null : breakers(panel).First(b => (string)b["id"] == id);
         }
 
         private static JsonObject whemView(JsonObject whem)
@@ -236,7 +247,7 @@ namespace LevitonCloud
                 var panel = list("panels").FirstOrDefault(p => (string)p["id"] == id);
                 if (panel == null) { return null; }
                 changes = panelView(panel, false);
-                changes["residential-breakers"] = new JsonArray(breakers(panel).Select(b => (JsonNode)breakerView(panel, b)).ToArray());
+                changes["residential-breakers"] = breakerViews(panel);
             }
             else if (model == "connected-devices")
             {
@@ -247,9 +258,9 @@ namespace LevitonCloud
             }
             else if (model == "residential-breakers")
             {
-                var panel = list("panels").FirstOrDefault(p => breakers(p).Any(b => (string)b["id"] == id));
-                if (panel == null) { return null; }
-                changes = breakerView(panel, breakers(panel).First(b => (string)b["id"] == id));
+                var breaker = findBreaker(id, out var panel);
+                if (breaker == null) { return null; }
+                changes = breakerView(panel, breaker);
                 changes.Remove("id");
             }
             if (changes == null) { return null; }
