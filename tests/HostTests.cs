@@ -32,17 +32,22 @@ public class HostTests : ICPLLCOwner
         var flag = Path.Combine("s391", assembly.GetName().Name);
         File.Delete(flag);
         var changes = new List<bool>();
+        var logged = new List<string>();
         using var debug = new SOLNOTECDebugSwitch(assembly, "test", false);
         debug.onChanged = on => { lock (changes) changes.Add(on); };
+        debug.Logger.displayMessage = logged.Add;
         debug.Start();
         Assert.False(debug.isOn);
         Assert.Equal("1.0.0_0", debug.driverVersion);
 
         File.WriteAllText(flag, string.Empty);
         Assert.True(waitFor(() => debug.isOn));
+        debug.Log("while on");
         File.Delete(flag);
         Assert.True(waitFor(() => !debug.isOn));
+        debug.Log("after off");
         Assert.Equal(new[] { true, false }, changes);
+        Assert.Equal(new[] { "while on" }, logged);
     }
 
     [Fact]
@@ -58,6 +63,9 @@ public class HostTests : ICPLLCOwner
     [Fact]
     public void HomeVersionParsesControlSystemAnswer()
     {
+        Environment.SetEnvironmentVariable("CONTROL_SYSTEM_VERSION", "Software Version: V2.10.3 b4: build");
+        Assert.Equal(string.Empty, SOLNOTECHomeVersion.version());
+        Assert.True(SOLNOTECHomeVersion.atLeast(2, 9, unknown: true));
         Environment.SetEnvironmentVariable("CONTROL_SYSTEM_VERSION", "Console\nSoftware Version: V2.8 b12: build");
         Assert.Equal("2.8 b12", SOLNOTECHomeVersion.version());
         Assert.True(SOLNOTECHomeVersion.atLeast(2, 8));

@@ -122,40 +122,41 @@ namespace SOLNOTEC.Devices
         public bool apply(double? watts, double? amps, double? volts, double? hertz, bool online)
         {
             onConsole?.Invoke(string.Format(s383, Name, watts, amps, volts, hertz, online));
-            // Captured before isAvailable is overwritten, so a change in online status between two
-            // calls can be detected.
-            bool hadAvailability = isAvailable;
-
-            if (watts != null)
-            {
-                // Watts are rounded to whole numbers and the other readings to one decimal, e.g.
-                // 123.6 W becomes 124. A null argument keeps the previous reading.
-                powerMeter.power = Math.Round(watts.Value, 0);
-            }
-
-            if (amps != null)
-            {
-                powerMeter.hasAmperage = true;
-                powerMeter.amperage = Math.Round(amps.Value, 1);
-            }
-
-            if (volts != null)
-            {
-                powerMeter.hasVoltage = true;
-                powerMeter.voltage = Math.Round(volts.Value, 1);
-            }
-            
-            if (hertz != null)
-            {
-                powerMeter.hasFrequency = true;
-                powerMeter.frequency = Math.Round(hertz.Value, 1);
-            }
-
-            // The new availability is stored before the lock, so enable records it in isEnabled.
-            isAvailable = online;
-
             lock (sinceEnabled)
             { 
+                // Captured before isAvailable is overwritten, so a change in online status between
+                // two calls can be detected.
+                bool hadAvailability = isAvailable;
+
+                if (watts != null)
+                {
+                    // Watts are rounded to whole numbers and the other readings to one decimal,
+                    // e.g. 123.6 W becomes 124. A null argument keeps the previous reading.
+                    powerMeter.power = Math.Round(watts.Value, 0);
+                }
+
+                if (amps != null)
+                {
+                    powerMeter.hasAmperage = true;
+                    powerMeter.amperage = Math.Round(amps.Value, 1);
+                }
+
+                if (volts != null)
+                {
+                    powerMeter.hasVoltage = true;
+                    powerMeter.voltage = Math.Round(volts.Value, 1);
+                }
+            
+                if (hertz != null)
+                {
+                    powerMeter.hasFrequency = true;
+                    powerMeter.frequency = Math.Round(hertz.Value, 1);
+                }
+
+                // The new availability is stored before the checks, so enable records it in
+                // isEnabled.
+                isAvailable = online;
+
                 // The first reading, or online differing from its value at the last report or at
                 // the previous call, forces an immediate report, ignoring the window.
                 if (!isInitialized || online != isEnabled || online != hadAvailability)

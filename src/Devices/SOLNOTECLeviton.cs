@@ -1006,7 +1006,7 @@ namespace SOLNOTEC.Devices
             else if (apiModel == "residential-cts")
             {
                 changes["id"] = relatedId;
-                ReceiveSocketCt(changes);
+                updatedHubs.Add(ReceiveSocketCt(changes));
             }
             else
             {

@@ -4,8 +4,9 @@
  * SOLNOTECFileFlag. The constructor must come first, then any alsoOn assignment, then Start,
  * because Start builds the polling only when alsoOn is already set. Polling calls Scan, which
  * caches the host's answer, and file events call scan. scan works out the combined state under
- * eventLock, starts the logger when it turns on, and calls onChanged only on a transition. Dispose
- * stops the watchers and the logger, and isDisposed turns any later callback into a no-op.
+ * eventLock, starts the logger when it turns on and stops it when it turns off, and calls onChanged
+ * only on a transition. Dispose stops the watchers and the logger, and isDisposed turns any later
+ * callback into a no-op.
  */
 using System;
 using System.Reflection;
@@ -276,12 +277,14 @@ namespace SOLNOTEC.License
                 CrestronConsole.PrintLine($"{module} {driverVersion} logging is now {(on ? s354 : s355)}");
                 isOn = on;
 
-                // if the file changed, start logging
+                // if the file changed, start or stop logging
                 if (on)
                 {
-                    // Only turning on touches the logger. Turning off updates isOn and notifies
-                    // the host.
                     startLogging();
+                }
+                else
+                {
+                    Logger.Stop();
                 }
             }
 

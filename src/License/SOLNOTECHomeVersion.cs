@@ -163,13 +163,13 @@ namespace SOLNOTEC.License
             foreach (string prefix in new string[] { @"Software Version: ", @"Software Ver: " })
             {
                 // After the prefix and an optional V, group 1 captures everything up to the last
-                // colon. The minor number must be followed by a character other than a dot. For
-                // "Software Ver: V2.8 b12:" group 1 is "2.8 b12", group 2 is 2 and group 3 is 8,
-                // while "2.8.1:" does not match.
+                // colon. The minor number takes all its digits and must be followed by a character
+                // other than a dot. For "Software Ver: V2.8 b12:" group 1 is "2.8 b12", group 2 is
+                // 2 and group 3 is 8, while "2.8.1:" and "2.10.3:" do not match.
                 regex = Regex.Match(
                     response ?? string.Empty,
                     Regex.Escape(prefix) + 
-                    @"V?((\d+)\.(\d+)[^.].*)" +
+                    @"V?((\d+)\.(\d+)[^.\d].*)" +
                     Regex.Escape(":")
                     );
                 if (regex.Success)
