@@ -99,7 +99,7 @@ namespace SOLNOTEC.Devices
             Controller = controller;
             ID = breaker.id;
             HubId = hubId ?? string.Empty;
-            Manufacturer = "Leviton";
+            Manufacturer = SOLNOTECLeviton.cManufacturer;
             // A null or empty model becomes the literal "Unknown", and that value is also passed
             // on to the meter created below.
             Model = string.IsNullOrEmpty(breaker.model) ? "Unknown" : breaker.model;

@@ -80,7 +80,7 @@ namespace SOLNOTEC.Devices
             Controller = controller;
             ID = id;
             Name = name;
-            Manufacturer = "Leviton";
+            Manufacturer = SOLNOTECLeviton.cManufacturer;
             Model = model;
             powerMeter.hasPower = true;
             isAvailable = false;

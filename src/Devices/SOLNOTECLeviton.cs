@@ -42,7 +42,7 @@ namespace SOLNOTEC.Devices
         /// made on the current thread.
         /// </summary>
         [ThreadStatic]
-        private static bool usedPriority;
+        private static bool retryLater;
         /// <summary>
         /// Counts polls toward the periodic hub refetch, which onPoll runs once this reaches 60 or
         /// when checkHubsEveryPoll is set.
@@ -96,7 +96,7 @@ namespace SOLNOTEC.Devices
         /// Maps a sensor id, as a string, to its hub and cached sensor object. Like breakers, it is
         /// guarded by dataLock.
         /// </summary>
-        private readonly Dictionary<string, Tuple<HubData, LevitonJSONCt>> ctsCommon = new Dictionary<string, Tuple<HubData, LevitonJSONCt>>();
+        private readonly Dictionary<string, Tuple<HubData, LevitonJSONCt>> cts = new Dictionary<string, Tuple<HubData, LevitonJSONCt>>();
         private CPLLCWS socket;
         /// <summary>
         /// The whole login response body. onSocketOpen sends it as the join id, or closes the
@@ -160,13 +160,13 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Indicates if API returned a 406 Two Step error during the last login.
         /// </summary>
-        private bool twoSwitch;
+        private bool twoStepError;
         /// <summary>
         /// True when the last failed login returned status 406; a successful login clears it.
         /// </summary>
-        public bool twoStep { get { return twoSwitch; } }
+        public bool twoStep { get { return twoStepError; } }
       
-        private void setTwoStep(bool b) { twoSwitch = b; }
+        private void setTwoStep(bool b) { twoStepError = b; }
 
         /// <summary>
         /// Published devices keyed by device ID. Every reader and writer here locks the dictionary
@@ -232,7 +232,7 @@ namespace SOLNOTEC.Devices
                     var result = http.postJSON<LevitonJSONToken>("v1/Person/login", loginBody(email.Trim(), password), 1);
                     if (!http.Answered) { return null; }
                     // A successful reply without an id is indeterminate, not a rejection.
-                    if (http.Succeeded) { return !string.IsNullOrEmpty(result?.id) ? (bool?)true : null; }
+                    if (http.Succeeded) { return !string.IsNullOrEmpty(result?.id) ? true : null; }
                     if (isLoginOutcome(http.Status)) { return false; }
                     return null;
                 }
@@ -367,8 +367,8 @@ namespace SOLNOTEC.Devices
             if (disposed || loginRequired) { return false; }
             // Spaces attempts at least 10 seconds apart. Example: last login at t=5 s and now t=9
             // s gives a 6 second sleep before posting.
-            System.TimeSpan delay = lastLogin.AddSeconds(10) - DateTime.UtcNow;
-            if (delay > System.TimeSpan.Zero) { Thread.Sleep(delay); }
+            TimeSpan delay = lastLogin.AddSeconds(10) - DateTime.UtcNow;
+            if (delay > TimeSpan.Zero) { Thread.Sleep(delay); }
             if (disposed) { return false; }
             string errorMessage = null;
             bool fatalLogin = false;
@@ -381,7 +381,7 @@ namespace SOLNOTEC.Devices
                 https.AddDefaultHeader("cookie", null);
                 var token = https.postJSON<LevitonJSONToken>("v1/Person/login", loginBody(loginUsername, loginPassword), 1);
                 isOnline = https.Answered;
-                usedPriority = https.Outcome == HttpOutcome.Later;
+                retryLater = https.Outcome == HttpOutcome.Later;
                 if (!https.Answered)
                 {
                     errorMessage = "Unable to login: " + https.NoAnswerReason + ".";
@@ -447,7 +447,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("httpsRequest: label=" + aLabel + ", " + method + ", " + url);
             // At most two passes; the second only happens when the first was refused and a
             // re-login was allowed.
-            for (int a = 0; a < 2; a++)
+            for (int attempt = 0; attempt < 2; attempt++)
             {
                 if (disposed) { return null; }
                 // An empty session id, which is how a refusal is recorded, triggers a login before
@@ -483,7 +483,7 @@ namespace SOLNOTEC.Devices
                     isOnline = localHttps.Answered;
                     // Records the outcome in the per-thread flag that refreshHubs and onPoll read
                     // after their requests.
-                    usedPriority = outcome == HttpOutcome.Later;
+                    retryLater = outcome == HttpOutcome.Later;
                     if (!localHttps.Answered)
                     {
                         errorMessage = "Unable to " + aLabel + ": HTTPS error " + localHttps.NoAnswerReason + ".";
@@ -492,16 +492,15 @@ namespace SOLNOTEC.Devices
                     {
                         try
                         {
-                            T result = !string.IsNullOrWhiteSpace(response) ? JsonConvert.DeserializeObject<T>(response) : null;
-                            if (result == null) { result = Activator.CreateInstance<T>(); }
-                            resultObj = result;
+                            resultObj = !string.IsNullOrWhiteSpace(response) ? JsonConvert.DeserializeObject<T>(response) : null;
+                            if (resultObj == null) { resultObj = Activator.CreateInstance<T>(); }
                         }
                         catch (Exception e)
                         {
                             exception = e;
                         }
                     }
-                    else if (outcome == HttpOutcome.Refused && a == 0 && !quiet && DateTime.UtcNow - lastLogin > TimeSpan.FromSeconds(60))
+                    else if (outcome == HttpOutcome.Refused && attempt == 0 && !quiet && DateTime.UtcNow - lastLogin > TimeSpan.FromSeconds(60))
                     {
                         reauth = true;
                         if (loginId == loginToken) { loginId = string.Empty; }
@@ -539,14 +538,14 @@ namespace SOLNOTEC.Devices
             lock (hubs)
             {
                 if (hubs.Any(h => h.hubId == hubId)) { return; }
-                string model1 = string.IsNullOrWhiteSpace(model) ? (breaker ? "Branch" : "Hub") : model.Trim(); 
+                string hubModel = string.IsNullOrWhiteSpace(model) ? (breaker ? "Branch" : "Hub") : model.Trim(); 
                 hubs.Add(new HubData
                 {
                     hubId = hubId,
-                    model = model1,
+                    model = hubModel,
                     isBreaker = breaker,
                     apiPath = (breaker ? "residential" : "connected-devices") + "." + hubId,
-                    meter = new LevitonMeter(this, hubId + ".meter", model1, string.IsNullOrEmpty(name) ? (breaker ? "Branch" : "Hub") : name)
+                    meter = new LevitonMeter(this, hubId + ".meter", hubModel, string.IsNullOrEmpty(name) ? (breaker ? "Branch" : "Hub") : name)
                 });
             }
         }
@@ -577,7 +576,7 @@ namespace SOLNOTEC.Devices
             {
                 if (disposed) { return true; }
                 var success = hub.isBreaker ? refreshBreaker(hub) : refreshHub(hub);
-                if (success) { succeeded++; } else if (usedPriority) { break; }
+                if (success) { succeeded++; } else if (retryLater) { break; }
             }
             return succeeded > 0;
         }
@@ -622,7 +621,7 @@ namespace SOLNOTEC.Devices
                 }
                 // With no breakers the power is null rather than 0, so a monitor without breakers
                 // reports no reading instead of zero watts.
-                double? activePower = hubBreakers.Count != 0 ? (double?)hubBreakers.Sum(b => b.power ?? 0) : null;
+                double? activePower = hubBreakers.Count != 0 ? hubBreakers.Sum(b => b.power ?? 0) : null;
                 addOrUpdateDevice(hub.meter, hub.meter.apply(activePower, null, voltage, freq, hub.isAvailable));
             }
         }
@@ -656,7 +655,7 @@ namespace SOLNOTEC.Devices
             {
                 foreach (var ct in list.Where(c => c != null))
                 {
-                    ctsCommon[ct.id.ToString()] = Tuple.Create(hub, ct);
+                    cts[ct.id.ToString()] = Tuple.Create(hub, ct);
                     ApplyCtToHub(hub, ct);
                 }
             }
@@ -909,9 +908,9 @@ namespace SOLNOTEC.Devices
                     {
                         relatedBreakers = breakers.Where(kv => kv.Value.Item1 == entry).Select(kv => kv.Key).ToList();
                     }
-                    foreach (var ref_id in relatedBreakers)
+                    foreach (var breakerId in relatedBreakers)
                     {
-                        requestDeviceUpdate(aSocket, "residential-breakers", ref_id);
+                        requestDeviceUpdate(aSocket, "residential-breakers", breakerId);
                     }
                 }
             }
@@ -1108,7 +1107,7 @@ namespace SOLNOTEC.Devices
             lock (dataLock)
             {
                 Tuple<HubData, LevitonJSONCt> entry;
-                if (!ctsCommon.TryGetValue(ctId, out entry)) { return null; }
+                if (!cts.TryGetValue(ctId, out entry)) { return null; }
                 JsonConvert.PopulateObject(obj.ToString(Formatting.None), entry.Item2);
                 ApplyCtToHub(entry.Item1, entry.Item2);
                 return entry.Item1;
@@ -1125,7 +1124,7 @@ namespace SOLNOTEC.Devices
             lock (dataLock)
             {
                 foreach (var entry in breakers.Values.Where(t => t.Item1 == hub).ToList()) { UpdateBreakerState(hub, entry.Item2); }                  
-                foreach (var entry in ctsCommon.Values.Where(t => t.Item1 == hub).ToList()) { ApplyCtToHub(hub, entry.Item2); }
+                foreach (var entry in cts.Values.Where(t => t.Item1 == hub).ToList()) { ApplyCtToHub(hub, entry.Item2); }
             }
         }
 
@@ -1185,7 +1184,7 @@ namespace SOLNOTEC.Devices
             {
                 if (disposed) { return; }
                 // Reset so the flag reflects only this cycle's requests on this thread.
-                usedPriority = false;
+                retryLater = false;
                 if (checkHubsEveryPoll || ++hubCheckCounter >= 60)
                 {
                     if (!loginRequired)
@@ -1258,7 +1257,7 @@ namespace SOLNOTEC.Devices
             }
             // Reported after loginLock is released, using the flag as left by this thread's
             // requests.
-            if (usedPriority || loginRequired)
+            if (retryLater || loginRequired)
             {
                 poll.Failed();
                 return;

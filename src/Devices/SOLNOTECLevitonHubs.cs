@@ -84,14 +84,14 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("refreshHub: " + hub.model);
             var whem = httpsRequest<LevitonJSONWhem>("refresh monitor", "GET", "v1/IotWhems/" + hub.hubId, null, loginId, false);
-            var cts = whem == null ? null : httpsRequest<List<LevitonJSONCt>>("refresh sensors", "GET", "v1/IotWhems/" + hub.hubId + "/iotCts", null, loginId, false);
-            if (cts == null)
+            var sensors = whem == null ? null : httpsRequest<List<LevitonJSONCt>>("refresh sensors", "GET", "v1/IotWhems/" + hub.hubId + "/iotCts", null, loginId, false);
+            if (sensors == null)
             {
                 markHubUnavailable(hub);
                 return false;
             }
             setHubData(hub, whem, whem.version);
-            registerCts(hub, cts);
+            registerCts(hub, sensors);
             UpdateMeterWithData(hub);
             return true;
         }
