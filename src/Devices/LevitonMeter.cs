@@ -1,11 +1,11 @@
 /*
  * Holds the power readings for a breaker or monitor and limits how often they are forwarded. apply
  * stores rounded readings in powerMeter and decides whether the host should report now. release is
- * called later to send an update that was held back. sew compares the current readings with the
- * last reported snapshot, and enable records that snapshot and restarts the five-second window. A
- * report goes out at once on the first reading or a change in availability; otherwise it needs
- * both a significant change and five seconds since the last report. The stopwatch doubles as the
- * lock, so apply and release never interleave on the snapshot fields.
+ * called later to send an update that was held back. changedSignificantly compares the current
+ * readings with the last reported snapshot, and enable records that snapshot and restarts the
+ * five-second window. A report goes out at once on the first reading or a change in availability;
+ * otherwise it needs both a significant change and five seconds since the last report. The
+ * stopwatch doubles as the lock, so apply and release never interleave on the snapshot fields.
  */
 using System;
 using System.Diagnostics;
@@ -45,8 +45,8 @@ namespace SOLNOTEC.Devices
         /// Whether the first reading has been received thus far
         private bool isInitialized = false;
 
-        /// Whether the most recent event allowed for an update
-        private bool isEnabled = false;
+        /// Whether the meter was online at the last report
+        private bool reportedOnline = false;
 
         /// Whether at least one event occurred inside the minimum amortization
         /// window that did <b>not</b> allow for an update
@@ -154,16 +154,16 @@ namespace SOLNOTEC.Devices
                 }
 
                 // The new availability is stored before the checks, so enable records it in
-                // isEnabled.
+                // reportedOnline.
                 isAvailable = online;
 
                 // The first reading, or online differing from its value at the last report or at
                 // the previous call, forces an immediate report, ignoring the window.
-                if (!isInitialized || online != isEnabled || online != hadAvailability)
+                if (!isInitialized || online != reportedOnline || online != hadAvailability)
                 {
                     return enable();
                 }
-                else if (!sew())
+                else if (!changedSignificantly())
                 {
                     // A change too small to matter is dropped without setting isDeferred, so an
                     // earlier pending deferral is left as it was.
@@ -197,8 +197,8 @@ namespace SOLNOTEC.Devices
         /// has changed significantly, or <see langword="false"/> otherwise.
         /// </returns>
         /// <remarks>
-        /// This method invokes <see cref="sew"/> to make its determination of whether an
-        /// update is required, assuming the minimum amortization period as of the last
+        /// This method invokes <see cref="changedSignificantly"/> to make its determination of
+        /// whether an update is required, assuming the minimum amortization period as of the last
         /// time we invoked <see cref="enable"/>, namely five seconds.  If the change is
         /// not significant enough to warrant updating, or it's not yet time, it returns
         /// <see langword="false"/>; otherwise if it is a significant difference and at
@@ -218,7 +218,7 @@ namespace SOLNOTEC.Devices
                 {
                     return false;
                 }
-                else if (!sew())
+                else if (!changedSignificantly())
                 {
                     // The held-back change has faded, for example readings that returned close to
                     // the last reported ones, so the deferral is cleared and later release calls
@@ -242,18 +242,17 @@ namespace SOLNOTEC.Devices
         /// to the system as a whole.
         /// </summary>
         /// <returns><see langword="true"/> if there is a significant difference</returns>
-        private bool sew()
+        private bool changedSignificantly()
         {
             onConsole?.Invoke(s384 + Name + s386);
-            SOLNOTECPowerMeter newConfiguration = powerMeter;
             // Power must move by at least 5 W or 1% of the last shown value, whichever is larger:
             // at 1000 W the threshold is 10, so 1008 is ignored and 1010 is reported, while at 200
             // W it is 5. Amps, volts and hertz use fixed steps of 0.2, 1.0 and 0.1.
             return
-                Math.Abs(newConfiguration.power - shownWatts) >= Math.Max(5, Math.Abs(shownWatts) * 0.01) ||
-                Math.Abs(newConfiguration.amperage - lastAmps) >= 0.2 ||
-                Math.Abs(newConfiguration.voltage - lastVolts) >= 1.0 ||
-                Math.Abs(newConfiguration.frequency - lastHertz) >= 0.1;
+                Math.Abs(powerMeter.power - shownWatts) >= Math.Max(5, Math.Abs(shownWatts) * 0.01) ||
+                Math.Abs(powerMeter.amperage - lastAmps) >= 0.2 ||
+                Math.Abs(powerMeter.voltage - lastVolts) >= 1.0 ||
+                Math.Abs(powerMeter.frequency - lastHertz) >= 0.1;
         }
 
         /// <summary>
@@ -266,16 +265,15 @@ namespace SOLNOTEC.Devices
         private bool enable()
         {
             onConsole?.Invoke(s384 + Name + s387);
-            SOLNOTECPowerMeter newConfiguration = powerMeter;
             isInitialized = true;
             isDeferred = false;
             // Records availability at report time. apply compares the online value against it to
             // force a report when it changes.
-            isEnabled = isAvailable;
-            shownWatts = newConfiguration.power;
-            lastAmps = newConfiguration.amperage;
-            lastVolts = newConfiguration.voltage;
-            lastHertz = newConfiguration.frequency;
+            reportedOnline = isAvailable;
+            shownWatts = powerMeter.power;
+            lastAmps = powerMeter.amperage;
+            lastVolts = powerMeter.voltage;
+            lastHertz = powerMeter.frequency;
             // Restart zeroes and starts the stopwatch, so the five-second windows in apply and
             // release are measured from this report.
             sinceEnabled.Restart();
