@@ -1,7 +1,7 @@
 /*
  * Reads the controller's software version by running the console "version" command and parsing its
  * output. The tag and the major and minor numbers are cached in static fields. version and atLeast
- * both call prefix under methodLock, so the cache is filled on first use and shared by every
+ * both call inspect under methodLock, so the cache is filled on first use and shared by every
  * caller. A failed read is retried on later calls, but after three attempts at most once per
  * minute.
  */
@@ -38,10 +38,10 @@ namespace SOLNOTEC.License
         private static string home = string.Empty;
 
         /// number of inspection attempts
-        private static int prefixAttempts = 0;
+        private static int inspectAttempts = 0;
 
         /// time of the last inspection attempt
-        private static int prefixLastTime = 0;
+        private static int lastInspectTime = 0;
 
         /// <summary>
         /// Synchronizes inspections of the version
@@ -58,7 +58,7 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("Inspecting system software version");
             lock (methodLock)
             {
-                prefix();
+                inspect();
                 // Returns an empty string while the version is still unknown, so callers must
                 // handle that case.
                 return home;
@@ -82,7 +82,7 @@ namespace SOLNOTEC.License
             onConsole?.Invoke($"Checking if at least v{major}.{minor}");
             lock (methodLock)
             {
-                prefix();
+                inspect();
                 // Without a parsed version the caller's default is returned, which is false unless
                 // stated otherwise.
                 if (home == string.Empty)
@@ -101,26 +101,26 @@ namespace SOLNOTEC.License
         /// <summary>
         /// Queries the control system for its version number
         /// </summary>
-        private static void prefix()
+        private static void inspect()
         {
-            // if use already have the answer, move on:
+            // if we already have the answer, move on:
             if (home != string.Empty)
             {
                 return;
             }
 
             // if we failed enough in the last minute, don't retry at this time:
-            if (prefixAttempts >= 3 && Environment.TickCount - prefixLastTime < 60000)
+            if (inspectAttempts >= 3 && Environment.TickCount - lastInspectTime < 60000)
             {
-                // prefixAttempts is never reset, so after the third failure each further attempt
+                // inspectAttempts is never reset, so after the third failure each further attempt
                 // needs 60000 ms of ticks since the one before.
                 return;
             }
 
             // otherwise, retry now
-            prefixAttempts++;
-            prefixLastTime = Environment.TickCount;
-            onConsole?.Invoke($"First use or {prefixAttempts}. retry of inspecting version");
+            inspectAttempts++;
+            lastInspectTime = Environment.TickCount;
+            onConsole?.Invoke($"First use or {inspectAttempts}. retry of inspecting version");
 
             try
             {
@@ -159,25 +159,25 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("Inspecting version regex");
             // If neither prefix matches, the failed Match from the last attempt is returned, and
             // its Success is false.
-            Match regex = Match.Empty;
+            Match match = Match.Empty;
             foreach (string prefix in new string[] { @"Software Version: ", @"Software Ver: " })
             {
                 // After the prefix and an optional V, group 1 captures everything up to the last
                 // colon. The minor number takes all its digits and must be followed by a character
                 // other than a dot. For "Software Ver: V2.8 b12:" group 1 is "2.8 b12", group 2 is
                 // 2 and group 3 is 8, while "2.8.1:" and "2.10.3:" do not match.
-                regex = Regex.Match(
+                match = Regex.Match(
                     response ?? string.Empty,
                     Regex.Escape(prefix) + 
                     @"V?((\d+)\.(\d+)[^.\d].*)" +
                     Regex.Escape(":")
                     );
-                if (regex.Success)
+                if (match.Success)
                 {
                     break;
                 }
             }
-            return regex;
+            return match;
         }
 
 
