@@ -2,11 +2,11 @@
  * Decides whether debug logging is on by combining four sources with OR: the atStart flag passed
  * to the constructor, the host predicate alsoOn, and two flag files watched through
  * SOLNOTECFileFlag. The constructor must come first, then any alsoOn assignment, then Start,
- * because Start builds the polling only when alsoOn is already set. Polling calls Scan, which
- * caches the host's answer, and file events call scan. scan works out the combined state under
- * eventLock, starts the logger when it turns on and stops it when it turns off, and calls onChanged
- * only on a transition. Dispose stops the watchers and the logger, and isDisposed turns any later
- * callback into a no-op.
+ * because Start builds the polling only when alsoOn is already set. Polling calls checkHost,
+ * which caches the host's answer, and file events call scan. scan works out the combined state
+ * under eventLock, starts the logger when it turns on and stops it when it turns off, and calls
+ * onChanged only on a transition. Dispose stops the watchers and the logger, and isDisposed turns
+ * any later callback into a no-op.
  */
 using System;
 using System.Reflection;
@@ -68,7 +68,7 @@ namespace SOLNOTEC.License
         private bool also = false;
 
         /// monitors the developer flag file
-        private SOLNOTECFileFlag fileFlag;
+        private SOLNOTECFileFlag developerFlag;
         
         /// monitors the user flag file
         private SOLNOTECFileFlag userFlag;
@@ -123,14 +123,14 @@ namespace SOLNOTEC.License
             // stop further notifications to the host
             onConsole?.Invoke(s389);
             // The flag is set before the watchers are disposed, so callbacks that arrive during
-            // teardown return early in Scan and scan.
+            // teardown return early in checkHost and scan.
             isDisposed = true;
             
             // stop requesting validation
             polling?.Dispose();
 
             // stop the open file description for local events
-            fileFlag?.Dispose();
+            developerFlag?.Dispose();
             userFlag?.Dispose();
 
             // flush the logs
@@ -164,11 +164,11 @@ namespace SOLNOTEC.License
             }
 
             // monitor the file system
-            fileFlag = new SOLNOTECFileFlag(s391, assemblyName);
+            developerFlag = new SOLNOTECFileFlag(s391, assemblyName);
             // Both watchers share the first argument. The developer flag is keyed by the assembly
             // name, and the user flag by a fixed second argument.
             userFlag = new SOLNOTECFileFlag(s391, s392);
-            foreach(var flagFile in new SOLNOTECFileFlag[] { fileFlag, userFlag })
+            foreach(var flagFile in new SOLNOTECFileFlag[] { developerFlag, userFlag })
             {
                 // Handlers are attached before Start, so a flag that is already present and
                 // reported during Start still reaches scan.
@@ -184,12 +184,12 @@ namespace SOLNOTEC.License
                 polling = new SOLNOTECPolling();
                 polling.lowPriority = false;
                 polling.onException = pollingException;
-                // Each timeout calls Scan, and Start(30) sets the polling period.
-                polling.onTimedout = Scan;
+                // Each timeout calls checkHost, and Start(30) sets the polling period.
+                polling.onTimedout = checkHost;
                 polling.Start(30);
                 // An immediate scan applies the host's current answer without waiting for the
                 // first timeout.
-                Scan();
+                checkHost();
             }
         }
         
@@ -198,7 +198,7 @@ namespace SOLNOTEC.License
         /// <see cref="alsoOn"/>, gets its current state and applies it to
         /// this class
         /// </summary>
-        private void Scan()
+        private void checkHost()
         {
             // don't do this on dispose
             if (isDisposed)
@@ -262,7 +262,7 @@ namespace SOLNOTEC.License
                 bool on =
                     enabled ||
                     also ||
-                    (fileFlag?.isSet ?? false) ||
+                    (developerFlag?.isSet ?? false) ||
                     (userFlag?.isSet ?? false);
 
                 // if it hasn't changed, skip
