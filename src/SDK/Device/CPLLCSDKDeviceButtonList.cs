@@ -21,7 +21,7 @@ namespace SOLNOTEC.SDK.Device
         protected readonly SOLNOTECListButtonsDevice _device;
 
         /// the feedback that the list shows its state through
-        protected readonly CPLLCSDKFeedback l1 = new CPLLCSDKFeedback();
+        protected readonly CPLLCSDKFeedback feedback = new CPLLCSDKFeedback();
 
         protected CPLLCSDKExtensionUIButtonList _list;
 
@@ -35,7 +35,7 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(l1, _device.coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(feedback, _device.coverType, 100, item, number);
         }
     }
 }

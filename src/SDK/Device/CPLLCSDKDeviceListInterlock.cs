@@ -19,8 +19,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKDeviceListitlock '{0}' create complex button list '{1}' with '{2}' UI items.", Name, item, number));
-            return new CPLLCSDKExtensionUIListInterlock(l1, _device.coverType, 100, item, number);
+            onConsole?.Invoke(string.Format("CPLLCSDKDeviceListInterlock '{0}' create complex button list '{1}' with '{2}' UI items.", Name, item, number));
+            return new CPLLCSDKExtensionUIListInterlock(feedback, _device.coverType, 100, item, number);
 
         }
 
@@ -32,7 +32,7 @@ namespace SOLNOTEC.SDK.Device
         public void setMode(string mode)
         {
             // Logs even when _list isn't an interlock list; the mode is then dropped.
-            onConsole?.Invoke("CPLLCSDKDeviceButtonListitlock '" + Name + "' complex button list mode changed to '" + mode);
+            onConsole?.Invoke("CPLLCSDKDeviceListInterlock '" + Name + "' complex button list mode changed to '" + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
 
